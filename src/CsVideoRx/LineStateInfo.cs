@@ -1,0 +1,26 @@
+using System.Text.Json;
+using System.Net.Http;
+using System.Threading;
+using System.Timers;
+
+using WebRtcNativeSharp.Models;
+using CsWebRtcReceiver;
+using CsWebRtcReceiver.Models;
+using Timer = System.Timers.Timer;
+
+
+namespace CsVideoRx
+{
+    /// <summary>
+    /// Per-line sending and NDI state held by the host; all flags start false.
+    /// </summary>
+    public class LineStateInfo
+    {
+        public bool NdiStreamingActive { get; set; }
+        public bool VideoTxStreamingPossible { get; set; }
+        public bool ReservedVideoTxStream { get; set; }
+
+        public LineStateInfo() {
+        }
+    }
+}
