@@ -457,8 +457,7 @@ namespace CsVideoRx
                 {
                     try
                     {
-                        // A failed native Initialize is swallowed, so callers must test the return
-                        // value or WebRtcLibInitialized rather than expect an exception.
+                        // A missing native library makes Initialize throw.
                         WebRtcNativeSharp.Pinvoke.WebRtcLib.Initialize();
                         WebRtcLibInitialized = true;
                     }

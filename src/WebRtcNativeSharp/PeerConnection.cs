@@ -60,9 +60,9 @@ namespace WebRtcNativeSharp
             _audioCallback = new WebRtcLib.AudioCallback(OnAudio);
             _videoCallback = new WebRtcLib.VideoCallback(OnVideo);
             _audioSendBufferPtr = Marshal.AllocHGlobal(AUDIO_SEND_BUFFER_SIZE);
-            // Width is passed as the Y stride and height as both chroma strides: 1920*1080 +
-            // (1080+1080)*540 = 3,240,000 bytes.
-            _maxVideoBufferSize = I420DataSize(MAX_VIDEO_HEIGHT, MAX_VIDEO_WIDTH, MAX_VIDEO_HEIGHT, MAX_VIDEO_HEIGHT);
+            // Width is passed as the Y stride and half the width as both chroma strides: 1920*1080 +
+            // (960+960)*540 = 3,110,400 bytes.
+            _maxVideoBufferSize = I420DataSize(MAX_VIDEO_HEIGHT, MAX_VIDEO_WIDTH, MAX_VIDEO_WIDTH / 2, MAX_VIDEO_WIDTH / 2);
 
             // Native creation comes last, after every callback and buffer it may use already
             // exists.
@@ -199,6 +199,7 @@ namespace WebRtcNativeSharp
 
         public void RequestRefreshFrame()
         {
+            WebRtcLib.RequestRefreshFrame(_id);
         }
 
         public void ScaleDownSendVideo(bool set)

@@ -14,14 +14,14 @@ namespace CsVideoRx.Tests
         [Fact]
         public void OnlyType4AppliesTheParametersEveryTypeTheClientName()
         {
-            var configured = new CsSignalRVideoRxClient(16);
+            var configured = TestSupport.NewClient();
             var parameters = Parameters("http://127.0.0.1:5000/", "3");
             configured.SetParameter(4, ref parameters, "Host", 0, false, out bool modified);
             Assert.True(configured.ShouldBeRunning);
             Assert.True(modified);
             Assert.Equal("Host", configured.ClientName);
 
-            var other = new CsSignalRVideoRxClient(16);
+            var other = TestSupport.NewClient();
             other.SetParameter(1, ref parameters, "Host", 0, false, out modified);
             Assert.False(other.ShouldBeRunning);
             Assert.False(modified);
@@ -31,7 +31,7 @@ namespace CsVideoRx.Tests
         [Fact]
         public void ConfigDialogIndexForcesVideoOff()
         {
-            var client = new CsSignalRVideoRxClient(16);
+            var client = TestSupport.NewClient();
             var parameters = Parameters("http://127.0.0.1:5000/", "3");
             client.SetParameter(4, ref parameters, "Host", 0, true, out bool modified);
             Assert.False(client.ShouldBeRunning);
@@ -46,7 +46,7 @@ namespace CsVideoRx.Tests
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            var client = new CsSignalRVideoRxClient(16);
+            var client = TestSupport.NewClient();
             var parameters = Parameters($"http://127.0.0.1:{port}/", "-1");
             client.SetParameter(4, ref parameters, "Host", 0, false, out _);
             client.ReStartRxVideoClient(true);

@@ -8,9 +8,9 @@ namespace WebRtcNativeSharp.Pinvoke
 
     /// <summary>
     /// Thin wrapper over the native media library. Every call but the connection-state,
-    /// description, candidate, audio and video delegates goes through NativeMethods, and each
-    /// wrapper swallows any exception, so a missing DLL or a native fault leaves the caller with no
-    /// signal beyond the trace line.
+    /// description, candidate, audio and video delegates goes through NativeMethods. Initialize
+    /// lets the exception of a missing DLL reach its caller; every other wrapper swallows any
+    /// exception, leaving no signal beyond the trace line.
     /// </summary>
     internal static class WebRtcLib
     {
@@ -22,13 +22,7 @@ namespace WebRtcNativeSharp.Pinvoke
         public static void Initialize()
         {
             Trace.TraceInformation($"WebRtcLib.Initialize()");
-            try
-            {
-                NativeMethods.Initialize();
-            }
-            catch (Exception)
-            {
-            }
+            NativeMethods.Initialize();
         }
 
         /// <summary>
