@@ -9,15 +9,31 @@ using Xunit;
 
 namespace CsVideoRx.Tests
 {
+    internal class TestHost : CsSignalRVideoRxClient
+    {
+        public TestHost() : base(16)
+        {
+        }
+
+        /// <summary>
+        /// The last frame is eleven minutes old, and the timeout timer ticks every 50 ms.
+        /// </summary>
+        public void AgeLastFrame()
+        {
+            _lastVideoRxTime = DateTime.UtcNow.AddMinutes(-11);
+            _timerTimeoutVideoRx.Interval = 50;
+        }
+    }
+
     internal static class TestSupport
     {
         /// <summary>
         /// A client as a host creates it; its finalizer would terminate the native library that
         /// the tests after it still use.
         /// </summary>
-        public static CsSignalRVideoRxClient NewClient()
+        public static TestHost NewClient()
         {
-            var client = new CsSignalRVideoRxClient(16);
+            var client = new TestHost();
             GC.SuppressFinalize(client);
             return client;
         }
