@@ -131,5 +131,15 @@ namespace CsVideoRx.Tests
             session.WaitForMessage("Not running");
             Assert.False(session.Client.Running);
         }
+
+        [Fact]
+        public void AReconnectSendsNameAndLinesAgain()
+        {
+            using var session = new HubSession();
+            session.RestartHub();
+            session.WaitForHub("SetClientName [\"RxTest\"]");
+            session.WaitForHub("UpdateLines [[0,1],\"StudioA\",1]");
+            session.WaitForMessage("Connection (re)connected");
+        }
     }
 }

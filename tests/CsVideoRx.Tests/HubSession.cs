@@ -17,7 +17,7 @@ namespace CsVideoRx.Tests
     {
         private readonly TextWriter _console = Console.Out;
         private readonly StringWriter _hubOutput = new StringWriter();
-        private readonly WebApplication _hub = SignalingHub.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
+        private WebApplication _hub = SignalingHub.Program.Build(new[] { "--urls", "http://127.0.0.1:0" });
         private readonly IntPtr _frame = Marshal.AllocHGlobal(64 * 48 * 3 / 2);
         public readonly TestHost Client = TestSupport.NewClient();
         public readonly List<(int Type, int Line, uint Code, string Text)> Messages = new();
@@ -40,6 +40,15 @@ namespace CsVideoRx.Tests
         {
             var parameters = new List<string> { Url, "StudioA", "0", "1", mask };
             Client.SetParameter(4, ref parameters, clientName, 0, false, out _);
+        }
+
+        /// <summary>Stops the hub and starts a new one on the same address.</summary>
+        public void RestartHub()
+        {
+            _hub.StopAsync().Wait();
+            lock (Console.Out) _hubOutput.GetStringBuilder().Clear();
+            _hub = SignalingHub.Program.Build(new[] { "--urls", Url });
+            _hub.StartAsync().Wait();
         }
 
         /// <summary>Types a line on the hub's console.</summary>

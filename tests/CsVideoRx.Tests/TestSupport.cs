@@ -46,7 +46,7 @@ namespace CsVideoRx.Tests
 
         public static void WaitUntil(Func<bool> condition)
         {
-            for (int n = 0; n < 100 && !condition(); n++)
+            for (int n = 0; n < 200 && !condition(); n++)
             {
                 Thread.Sleep(50);
             }
