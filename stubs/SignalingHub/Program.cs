@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Microsoft.Extensions.Logging;
 
 namespace SignalingHub
 {
@@ -58,6 +59,8 @@ namespace SignalingHub
         {
             var builder = WebApplication.CreateBuilder(args);
             builder.Services.AddSignalR();
+            // Keeps stdout to the hub calls and the address the hub listens on.
+            builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             var app = builder.Build();
             app.MapHub<VideoSignalingHub>("/hybridVideoWebRtcSignalingHub");
             return app;
