@@ -77,6 +77,8 @@ namespace CsVideoRx.Tests
             session.Client.SendVideo(1, System.IntPtr.Zero, 0, 0, 0, 0, VideoFormatType.I420);
             session.Client.ReserveVideoStream(1);
             session.WaitForHub("ReserveVideoStream [1]");
+            // The empty frame sent before the reservation freed nothing.
+            Assert.DoesNotContain("FreeVideoStream", session.HubOutput);
             session.Client.SendVideo(1, System.IntPtr.Zero, 0, 0, 0, 0, VideoFormatType.I420);
             session.WaitForHub("FreeVideoStream [1]");
         }

@@ -54,9 +54,15 @@ namespace CsVideoRx.Tests
         /// <summary>Types a line on the hub's console.</summary>
         public void Type(string line) => SignalingHub.Program.Send(_hub, line).Wait();
 
+        /// <summary>What the hub has written on stdout so far.</summary>
+        public string HubOutput
+        {
+            get { lock (Console.Out) return _hubOutput.ToString(); }
+        }
+
         public void WaitForHub(string line)
         {
-            TestSupport.WaitUntil(() => { lock (Console.Out) return _hubOutput.ToString().Contains(line); });
+            TestSupport.WaitUntil(() => HubOutput.Contains(line));
         }
 
         public void WaitForMessage(string text)
