@@ -5,6 +5,7 @@
 using System;
 using System.Linq;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR;
@@ -47,11 +48,15 @@ namespace SignalingHub
         {
             var app = Build(args);
             await app.StartAsync();
-            string line;
-            while ((line = Console.ReadLine()) != null)
+            // Reads the typed lines on a thread of their own, so that Ctrl+C or a kill ends the hub while stdin is open.
+            new Thread(() =>
             {
-                await Send(app, line);
-            }
+                string line;
+                while ((line = Console.ReadLine()) != null)
+                {
+                    Send(app, line).Wait();
+                }
+            }) { IsBackground = true }.Start();
             await app.WaitForShutdownAsync();
         }
 
@@ -59,6 +64,8 @@ namespace SignalingHub
         {
             var builder = WebApplication.CreateBuilder(args);
             builder.Services.AddSignalR();
+            // A client reconnects while the hub stops; its connection would hold the stop for the default 30 s.
+            builder.Services.Configure<HostOptions>(options => options.ShutdownTimeout = TimeSpan.FromSeconds(1));
             // Keeps stdout to the hub calls and the address the hub listens on.
             builder.Logging.AddFilter("Microsoft.AspNetCore", LogLevel.Warning);
             var app = builder.Build();
