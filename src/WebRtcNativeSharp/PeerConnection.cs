@@ -40,6 +40,13 @@ namespace WebRtcNativeSharp
         /// staying above zero while a connection is live.
         /// </summary>
         private int _connectCounter;
+        /// <summary>
+        /// The native calls that run on the thread pool, and the events raised from native
+        /// callbacks, run one after another in the order they were made, so a candidate never
+        /// overtakes the description made before it.
+        /// </summary>
+        private Task _ordered = Task.CompletedTask;
+        private readonly object _orderedLock = new object();
 
         public PeerConnection()
         {
@@ -109,6 +116,14 @@ namespace WebRtcNativeSharp
             }
         }
 
+        private void RunInOrder(Action action)
+        {
+            lock (_orderedLock)
+            {
+                _ordered = _ordered.ContinueWith(_ => action(), TaskScheduler.Default);
+            }
+        }
+
         /// <summary>
         /// Every offer raises the counter; the native call runs on the thread pool, so it can
         /// finish after this method returns.
@@ -116,17 +131,17 @@ namespace WebRtcNativeSharp
         public void CreateOffer(bool addAudio = true, bool addVideo = true)
         {
             _connectCounter++;
-            Task.Run(() => { WebRtcLib.CreateOffer(_id, addAudio, addVideo); });
+            RunInOrder(() => { WebRtcLib.CreateOffer(_id, addAudio, addVideo); });
         }
 
         public void SetDescription(DescriptionEventArgs description)
         {
-            Task.Run(() => { WebRtcLib.SetDescription(_id, description.Type, description.Sdp); });
+            RunInOrder(() => { WebRtcLib.SetDescription(_id, description.Type, description.Sdp); });
         }
 
         public void SetIceCandidate(IceCandidateEventArgs iceCandidate)
         {
-            Task.Run(() => { WebRtcLib.SetIceCandidate(_id, iceCandidate.SdpMid, iceCandidate.SdpMLineIndex, iceCandidate.Sdp); });
+            RunInOrder(() => { WebRtcLib.SetIceCandidate(_id, iceCandidate.SdpMid, iceCandidate.SdpMLineIndex, iceCandidate.Sdp); });
         }
 
         public void SendAudio(byte[] data)
@@ -229,7 +244,7 @@ namespace WebRtcNativeSharp
 
             _connectCounter--;
             Trace.TraceInformation("PeerConnection.CloseConnection(): {0}", _id);
-            Task.Run(() => { WebRtcLib.CloseConnection(_id); });
+            RunInOrder(() => { WebRtcLib.CloseConnection(_id); });
         }
 
         public int GetMaxVideoBufferSize()
@@ -248,28 +263,28 @@ namespace WebRtcNativeSharp
 
         private void OnConnectionStateChange(int connectionState)
         {
-            Task.Run(() => { ConnectionStateChange?.Invoke(this, (ConnectionState)connectionState); });
+            RunInOrder(() => { ConnectionStateChange?.Invoke(this, (ConnectionState)connectionState); });
         }
 
         private void OnDescription(string type, string sdp)
         {
             var eventArgs = new DescriptionEventArgs() { Type = type, Sdp = sdp };
-            Task.Run(() => { Description?.Invoke(this, eventArgs); });
+            RunInOrder(() => { Description?.Invoke(this, eventArgs); });
         }
 
         private void OnIceCandidate(string sdpMid, int sdpMLineIndex, string sdp)
         {
             var eventArgs = new IceCandidateEventArgs() { SdpMid = sdpMid, SdpMLineIndex = sdpMLineIndex, Sdp = sdp };
-            Task.Run(() => { IceCandidate?.Invoke(this, eventArgs); });
+            RunInOrder(() => { IceCandidate?.Invoke(this, eventArgs); });
         }
 
         private void OnAudio(IntPtr dataPtr, int size)
         {
-            // Size is in bytes; anything above 960 is dropped, but a smaller size still copies the
-            // full 480 samples from dataPtr.
+            // Size is in bytes; anything above 960 is dropped, and a smaller size copies only its
+            // size / 2 samples from dataPtr.
             if (size > _audioReceiveEventArgs.Data.Length * 2) return; // 2 bytes each sample
 
-            Marshal.Copy(dataPtr, _audioReceiveEventArgs.Data, 0, _audioReceiveEventArgs.Data.Length);
+            Marshal.Copy(dataPtr, _audioReceiveEventArgs.Data, 0, size / 2);
             _audioReceiveEventArgs.Size = size;
 
             // Keep synchronous call here, if async count of AudioReceived events can be higher as count channel OnAudio calls and channel callback is not done on time

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Threading;
 using System.Threading.Tasks;
 using WebRtcNativeSharp;
 using WebRtcNativeSharp.Models;
@@ -50,6 +51,24 @@ namespace CsVideoRx.Tests
             TestSupport.WaitUntil(() => { lock (states) return states.Contains(ConnectionState.Connected); });
             _connection.CloseConnection();
             TestSupport.WaitUntil(() => { lock (states) return states.Contains(ConnectionState.Closed); });
+        }
+
+        [Fact]
+        public void CallsAndTheirEventsKeepTheirOrder()
+        {
+            var states = new List<ConnectionState>();
+            var closed = new ManualResetEventSlim();
+            _connection.ConnectionStateChange += (sender, state) =>
+            {
+                // The handler of the first state is slow; the close must not overtake it.
+                if (state == ConnectionState.Connecting) closed.Wait(500);
+                lock (states) states.Add(state);
+                if (state == ConnectionState.Closed) closed.Set();
+            };
+            _connection.CreateOffer();
+            _connection.CloseConnection();
+            TestSupport.WaitUntil(() => { lock (states) return states.Count == 2; });
+            Assert.Equal(new[] { ConnectionState.Connecting, ConnectionState.Closed }, states);
         }
 
         [Fact]

@@ -9,8 +9,8 @@ namespace WebRtcNativeSharp.Pinvoke
     /// <summary>
     /// Thin wrapper over the native media library. Every call but the connection-state,
     /// description, candidate, audio and video delegates goes through NativeMethods. Initialize
-    /// lets the exception of a missing DLL reach its caller; every other wrapper swallows any
-    /// exception, leaving no signal beyond the trace line.
+    /// and CreateConnection let the exception of a missing DLL reach their caller; every other
+    /// wrapper swallows any exception, leaving no signal beyond the trace line.
     /// </summary>
     internal static class WebRtcLib
     {
@@ -54,19 +54,13 @@ namespace WebRtcNativeSharp.Pinvoke
             VideoCallback videoCallback)
         {
             Trace.TraceInformation($"WebRtcLib.CreateConnection(connectionId:{connectionId})");
-            try
-            {
-                NativeMethods.CreateConnection(
-                    connectionId,
-                    connectionStateCallback,
-                    descriptionCallback,
-                    candidateCallback,
-                    audioCallback,
-                    videoCallback);
-            }
-            catch (Exception)
-            {
-            }
+            NativeMethods.CreateConnection(
+                connectionId,
+                connectionStateCallback,
+                descriptionCallback,
+                candidateCallback,
+                audioCallback,
+                videoCallback);
         }
 
         /// <summary>
