@@ -25,7 +25,7 @@ namespace CsVideoRx
         private readonly object _lock = new object();
         private Task _task;
 
-        private static short _maxWebRtcClients = 16;
+        private short _maxWebRtcClients = 16;
         protected DateTime _lastVideoRxTime;
         /// <summary>
         /// Milliseconds: 1000 * 10 * 1 * 60 = 600000, i.e. ten minutes without a received frame
@@ -329,8 +329,8 @@ namespace CsVideoRx
         private WebRtcClient[] _webRtcClient;
 
         /// <summary>
-        /// maxWebRtcClients also overwrites the static _maxWebRtcClients, which is shared by every
-        /// instance and bounds all per-line loops and index checks.
+        /// maxWebRtcClients also sets _maxWebRtcClients, which bounds all of this instance's per-line
+        /// loops and index checks.
         /// </summary>
         public CsSignalRVideoRxClient(short maxWebRtcClients)
         {
@@ -560,7 +560,7 @@ namespace CsVideoRx
                         // and the method returns false.
                         jsonResult = ex2.ToString();
                     }
-                } else if (lineIndex < _maxWebRtcClients)
+                } else if ((lineIndex < _maxWebRtcClients) && (_webRtcClient[lineIndex] != null))
                 {
                     var stats = _webRtcClient[lineIndex].GetStats();
                     try
@@ -943,7 +943,7 @@ namespace CsVideoRx
         /// </summary>
         public void Stop(bool bWait)
         {
-            if (Running)
+            if (Running || Starting)
             {
                 SendMsg((int)MsgType.WM_RX_MSG_TYPE_VIDEO_RX_CLIENT, 0, (uint)MessageCode.MC_INFO_RX_CLIENT_STOP_REQUEST, "Stop the (old) Task");
                 Canceling.Set();
@@ -1018,11 +1018,21 @@ namespace CsVideoRx
         /// always runs, even after an exception.
         /// </summary>
         protected async Task RunAsync(string url, string deviceName, string clientName, int studioIndex, UInt32 lineFlags = 0) {
+            // _task is still the previous run here (SafeRunAsync sets it when this returns). A run
+            // that was told to end finishes its cleanup first, which would otherwise dispose the
+            // clients of this run.
+            if ((_task != null) && Canceling.WaitOne(0))
+            {
+                await _task;
+            }
             if (!SetStartingOrLeave())
             {
                 // Already running (leave)
                 return;
             }
+            // Reset here, before connecting, so a Stop made while starting or right after Running
+            // is set is kept.
+            Canceling.Reset();
             String strLog = "starting (" + url + "," + deviceName + "," + clientName + "," + studioIndex.ToString() + "," + lineFlags.ToString() + ")";
             SendMsg((int)MsgType.WM_RX_MSG_TYPE_VIDEO_RX_CLIENT, 0, (uint)MessageCode.MC_INFO_RX_CLIENT_INFO, strLog);
             try {
@@ -1033,15 +1043,18 @@ namespace CsVideoRx
 
 
                 _signalRClient = new SignalRClient(url, _maxWebRtcClients);
-                // On close, an empty line list is sent to release the lines and the state is
-                // cleared. If that send throws, the timer is left running.
+                var signalRClient = _signalRClient;
+                // On close, the run is told to end, an empty line list is sent to release the lines
+                // and the state is cleared. If that send throws, the timer is left running. A close
+                // raised after a later run has started leaves that run alone.
                 _signalRClient.Connection.Closed += async (error) =>
                 {
-                    if (_signalRClient != null)
+                    if (_signalRClient == signalRClient)
                     {
+                        Canceling.Set();
                         try
                         {
-                            await _signalRClient.UpdateLines(new List<Int16>().ToArray(), this.DeviceName, this.Studio);
+                            await signalRClient.UpdateLines(new List<Int16>().ToArray(), this.DeviceName, this.Studio);
 
                             SendMsg((int)MsgType.WM_RX_MSG_TYPE_VIDEO_RX_CLIENT, 0, (uint)MessageCode.MC_INFO_RX_CLIENT_CLOSED, "Connection closed");
                             this.Running = false;
@@ -1111,7 +1124,6 @@ namespace CsVideoRx
                     SendMsg((int)MsgType.WM_RX_MSG_TYPE_VIDEO_RX_CLIENT, 0, (uint)MessageCode.MC_INFO_RX_CLIENT_STARTED, "Running");
 
                     // wait for cancel
-                    Canceling.Reset();
                     // Blocks the calling thread, not only the task, until Stop or a restart sets
                     // Canceling.
                     Canceling.WaitOne();

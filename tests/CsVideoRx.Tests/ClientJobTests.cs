@@ -1,5 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using WebRtcNativeSharp.Models;
 using Xunit;
 
@@ -103,6 +107,8 @@ namespace CsVideoRx.Tests
             session.WaitForHub("SetClientName [\"Renamed\"]");
             session.Configure("0", "Renamed");
             TestSupport.WaitUntil(() => !session.Client.Running);
+            // The closed connection ends the run.
+            session.WaitForMessage("Not running");
         }
 
         [Fact]
@@ -132,6 +138,26 @@ namespace CsVideoRx.Tests
             session.Client.AgeLastFrame();
             session.WaitForMessage("Not running");
             Assert.False(session.Client.Running);
+        }
+
+        [Fact]
+        public async Task ARestartWhileStillConnectingStartsOnTheNewAddress()
+        {
+            using var session = new HubSession();
+            // A server that takes the connection and never answers keeps the client starting.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var accepted = silent.AcceptTcpClientAsync();
+            var parameters = new List<string> { $"http://{silent.LocalEndpoint}/", "StudioA", "0", "1", "3" };
+            session.Client.SetParameter(4, ref parameters, "RxTest", 0, false, out _);
+            session.Client.ReStartRxVideoClient(true);
+            using var connection = await accepted.WaitAsync(TimeSpan.FromSeconds(5));
+
+            session.Configure("3", "RxTest");
+            session.Client.ReStartRxVideoClient(true);
+            connection.Close();
+            silent.Stop();
+            TestSupport.WaitUntil(() => session.Client.Running && session.Client.Url == session.Url);
         }
 
         [Fact]

@@ -87,10 +87,8 @@ namespace CsVideoRx.Tests
 
         public void Dispose()
         {
-            // Stop ends a running client; Canceling also ends a run whose connection an empty mask
-            // closed. The run then disposes its line and hub clients itself.
+            // Stop ends a running client; the run then disposes its line and hub clients itself.
             Client.Stop(true);
-            Client.Canceling.Set();
             _hub.StopAsync().Wait();
             Console.SetOut(_console);
             Marshal.FreeHGlobal(_frame);

@@ -125,6 +125,9 @@ namespace CsVideoRx.Tests
         [Fact]
         public void WebRtcStatsForOneLineAndForAllLines()
         {
+            // A client with fewer lines, made before the other, keeps its own line count.
+            var small = new CsSignalRVideoRxClient(4);
+            GC.SuppressFinalize(small);
             var client = TestSupport.NewClient();
             client.SendVideo(2, _frame, 64 * 48 * 3 / 2, 64, 48, 64, VideoFormatType.I420);
 
@@ -139,6 +142,10 @@ namespace CsVideoRx.Tests
             Assert.Equal(1, lines[2].GetProperty("FramesReceived").GetInt32());
             Assert.Equal(0, lines[3].GetProperty("FramesReceived").GetInt32());
             client.Dispose();
+
+            Assert.True(small.GetWebRtcStats(-1, out json));
+            Assert.Equal(4, JsonDocument.Parse(json).RootElement.GetArrayLength());
+            small.Dispose();
         }
     }
 }
