@@ -476,7 +476,7 @@ namespace CsVideoRx
                     {
                         // The constructor argument is the line index each client reports with its
                         // events, which is how events are routed back to the right line.
-                        _webRtcClient[n] = new WebRtcClient((short)n);
+                        _webRtcClient[n] = new WebRtcClient(n);
                         _webRtcClient[n].Description += OnLocalWebRtcDescription;
                         _webRtcClient[n].IceCandidate += OnLocalWebRtcIceCandidate;
                         _webRtcClient[n].VideoReceived += OnVideReceivedFromWebRtc;
@@ -721,7 +721,7 @@ namespace CsVideoRx
                 bool bSendsToNdi = _signalRClient != null && _signalRClient.IsNdiStreaming(lineIndex);
                 // Plane strides are derived from the width, assuming planar 4:2:0: Y stride =
                 // width and U and V = width / 2, e.g. width 1280 gives strides 1280, 640, 640.
-                _RxVideoHandler(this, new RxVideoEventArgs(lineIndex, bSendsToNdi, e.Frame.Format, e.Frame.Width, e.Frame.Height, e.Frame.Width, e.Frame.Width / 2, e.Frame.Width / 2, e.Frame.Data, e.Frame.Size, (long)e.Frame.Timestamp));
+                _RxVideoHandler(this, new RxVideoEventArgs(lineIndex, bSendsToNdi, e.Frame.Format, e.Frame.Width, e.Frame.Height, e.Frame.Width, e.Frame.Width / 2, e.Frame.Width / 2, e.Frame.Data, e.Frame.Size, e.Frame.Timestamp));
                 // The timeout clock only advances when a handler is attached, because this sits
                 // inside the handler check.
                 _lastVideoRxTime = DateTime.UtcNow;
@@ -1268,7 +1268,7 @@ namespace CsVideoRx
             {
                 Format = format;
                 VideoData = videoData;
-                VideoDataPtr = (IntPtr)0;
+                VideoDataPtr = IntPtr.Zero;
                 _videoDataLength = 0;
                 LineIndex = lineIndex;
                 Timestamp = timestamp;
