@@ -162,15 +162,15 @@ namespace CsVideoRx
             get
             {
                 var currentFlags = LineFlags;
-                var Lines = new List<short>();
+                var lines = new List<short>();
                 for (short i = 0; i < 32; i++)
                 {
                     if ((currentFlags & (1u << i)) != 0)
                     {
-                        Lines.Add(i);
+                        lines.Add(i);
                     }
                 }
-                return Lines;
+                return lines;
             }
         }
 
@@ -378,7 +378,7 @@ namespace CsVideoRx
                         _webRtcClient[n].CloseConnection();
                         _webRtcClient[n].Description -= OnLocalWebRtcDescription;
                         _webRtcClient[n].IceCandidate -= OnLocalWebRtcIceCandidate;
-                        _webRtcClient[n].VideoReceived -= OnVideReceivedFromWebRtc;
+                        _webRtcClient[n].VideoReceived -= OnVideoReceivedFromWebRtc;
                     }
                     _webRtcClient[n] = null; // explicit finalize WebRtcClient
                 }
@@ -416,7 +416,7 @@ namespace CsVideoRx
                             _webRtcClient[n].CloseConnection();
                             _webRtcClient[n].Description -= OnLocalWebRtcDescription;
                             _webRtcClient[n].IceCandidate -= OnLocalWebRtcIceCandidate;
-                            _webRtcClient[n].VideoReceived -= OnVideReceivedFromWebRtc;
+                            _webRtcClient[n].VideoReceived -= OnVideoReceivedFromWebRtc;
                             _webRtcClient[n].Dispose();
                         }
                         _webRtcClient[n] = null;
@@ -479,7 +479,7 @@ namespace CsVideoRx
                         _webRtcClient[n] = new WebRtcClient(n);
                         _webRtcClient[n].Description += OnLocalWebRtcDescription;
                         _webRtcClient[n].IceCandidate += OnLocalWebRtcIceCandidate;
-                        _webRtcClient[n].VideoReceived += OnVideReceivedFromWebRtc;
+                        _webRtcClient[n].VideoReceived += OnVideoReceivedFromWebRtc;
                     }
                 }
                 else
@@ -714,7 +714,7 @@ namespace CsVideoRx
 
 
 
-        private void OnVideReceivedFromWebRtc(Int16 lineIndex, VideoEventArgs e)
+        private void OnVideoReceivedFromWebRtc(Int16 lineIndex, VideoEventArgs e)
         {
             if (_RxVideoHandler != null)
             {
