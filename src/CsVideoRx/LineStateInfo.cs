@@ -1,14 +1,3 @@
-using System.Text.Json;
-using System.Net.Http;
-using System.Threading;
-using System.Timers;
-
-using WebRtcNativeSharp.Models;
-using CsWebRtcReceiver;
-using CsWebRtcReceiver.Models;
-using Timer = System.Timers.Timer;
-
-
 namespace CsVideoRx
 {
     /// <summary>
