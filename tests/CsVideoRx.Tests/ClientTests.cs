@@ -9,7 +9,7 @@ using Xunit;
 
 namespace CsVideoRx.Tests
 {
-    public class ClientJobTests
+    public class ClientTests
     {
         private const int LineState = (int)MsgType.WM_RX_MSG_TYPE_LINE_STATE;
         private const int LineReserved = (int)MsgType.WM_RX_MSG_TYPE_LINE_RESERVED;
